@@ -1,0 +1,66 @@
+using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+
+using System;
+
+namespace ServerSample.DeviceOn
+{
+    internal class PacketWait
+    {
+        private TaskCompletionSource<string>? tcs;
+
+        public List<string> IDList { get; set; }
+        public PacketWait()
+        {
+            IDList = new List<string>();
+        }
+
+        public async Task<string> WaitForMqttMessageWithTimeout(string sessionID, TimeSpan timeout)
+        {
+            tcs = new TaskCompletionSource<string>();
+
+            IDList.Add(sessionID);
+            await Task.WhenAny(tcs.Task, Task.Delay(timeout));
+
+            if (!tcs.Task.IsCompleted)
+            {
+                IDList.Remove(sessionID);
+                return null;
+            }
+            return tcs.Task.Result;
+        }
+
+        public bool CheckSetResult(string payload)
+        {
+            bool result = false;
+            if (payload == null) return result;
+            // Extract the value
+            string sessionid = ExtractSessionID(payload);
+            // Walk through all the waiting ID if there is a match.
+            if (IDList.Contains(sessionid))
+            {
+                result = tcs!.TrySetResult(payload);
+                IDList.Remove(sessionid);
+            }
+            return result;
+        }
+        private static string ExtractSessionID(string input)
+        {
+            string pattern = @"""sessionID"":\s*""([^""]+)""";
+
+            // Match the pattern against the input string
+            Match match = Regex.Match(input, pattern);
+
+            // If the match is successful, extract the captured value
+            if (match.Success)
+            {
+                // The captured value is in the first capturing group (index 1)
+                return match.Groups[1].Value;
+            }
+
+            return "";
+        }
+    }
+}
