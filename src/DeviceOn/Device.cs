@@ -1,4 +1,3 @@
-using MQTTnet.Client;
 using MQTTnet.Internal;
 using MQTTnet;
 using Newtonsoft.Json;

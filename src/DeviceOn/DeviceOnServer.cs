@@ -1,4 +1,3 @@
-using MQTTnet.Client;
 using MQTTnet.Internal;
 using MQTTnet;
 using Newtonsoft.Json;
@@ -39,7 +38,7 @@ namespace ServerSample.DeviceOn
         public DeviceOnServer()
         {
             Devices = new List<Device>();
-            var factory = new MqttFactory();
+            var factory = new MqttClientFactory();
             this.client = (MqttClient)factory.CreateMqttClient();
             string clientId = "deviceonServer";
             string server = "localhost";
@@ -61,7 +60,7 @@ namespace ServerSample.DeviceOn
         private Task Client_ConnectedAsync(MqttClientConnectedEventArgs e)
         {
             Trace.WriteLine($" TimeStamp: {DateTime.Now} -- Message: Client Connected");
-            var mqttSubscribeOptions = new MqttFactory().CreateSubscribeOptionsBuilder()
+            var mqttSubscribeOptions = new MqttClientFactory().CreateSubscribeOptionsBuilder()
             .WithTopicFilter(new MqttTopicFilter { Topic = "/wisepaas/+/+/agentinfoack" })
             .WithTopicFilter(new MqttTopicFilter { Topic = "/wisepaas/+/+/willmessage" })
             .WithTopicFilter(new MqttTopicFilter { Topic = "/wisepaas/+/+/agentactionack" })
@@ -82,7 +81,7 @@ namespace ServerSample.DeviceOn
 
         private Task Client_ApplicationMessageReceivedAsync(MqttApplicationMessageReceivedEventArgs arg)
         {
-            string payload = arg.ApplicationMessage?.Payload == null ? null : Encoding.UTF8.GetString(arg.ApplicationMessage?.Payload);
+            string payload = arg.ApplicationMessage?.Payload == null ? null : Encoding.UTF8.GetString(arg.ApplicationMessage.Payload);
             Trace.WriteLine($" TimeStamp: {DateTime.Now} -- Message: ClientId = {arg.ClientId}, Topic = {arg.ApplicationMessage?.Topic}, Payload = {payload}, QoS = {arg.ApplicationMessage?.QualityOfServiceLevel}, Retain-Flag = {arg.ApplicationMessage?.Retain}");
             ParseMQTTMsg(arg.ApplicationMessage?.Topic, payload);
 

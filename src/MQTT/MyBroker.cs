@@ -1,4 +1,3 @@
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using MQTTnet.Server;
 using System;
@@ -17,7 +16,7 @@ namespace ServerSample.MQTT
         {
 
             var mqttServerOptions = new MqttServerOptionsBuilder().WithDefaultEndpoint().Build();
-            server = new MqttFactory().CreateMqttServer(mqttServerOptions);
+            server = new MqttServerFactory().CreateMqttServer(mqttServerOptions);
             server!.InterceptingPublishAsync += Server_InterceptingPublishAsync;
             server!.ClientConnectedAsync += Server_ClientConnectedAsync;
             server!.ValidatingConnectionAsync += Server_ValidatingConnectionAsync;
@@ -33,7 +32,7 @@ namespace ServerSample.MQTT
         }
         Task Server_ValidatingConnectionAsync(ValidatingConnectionEventArgs arg)
         {
-            if (arg.Username != "admin" || arg.Password != "<password>")
+            if (arg.UserName != "admin" || arg.Password != "<password>")
             {
                 arg.ReasonCode = MqttConnectReasonCode.BadUserNameOrPassword;
             }
@@ -53,7 +52,7 @@ namespace ServerSample.MQTT
         Task Server_InterceptingPublishAsync(InterceptingPublishEventArgs arg)
         {
 
-            var payload = arg.ApplicationMessage?.Payload == null ? null : Encoding.UTF8.GetString(arg.ApplicationMessage?.Payload);
+            var payload = arg.ApplicationMessage?.Payload == null ? null : Encoding.UTF8.GetString(arg.ApplicationMessage.Payload);
             Trace.WriteLine($" TimeStamp: {DateTime.Now} -- Message: ClientId = {arg.ClientId}, Topic = {arg.ApplicationMessage?.Topic}, Payload = {payload}, QoS = {arg.ApplicationMessage?.QualityOfServiceLevel}, Retain-Flag = {arg.ApplicationMessage?.Retain}");
             return Task.CompletedTask;
         }
