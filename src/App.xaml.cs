@@ -19,7 +19,7 @@ namespace ServerSample
             try
             {
                 broker = new MyBroker();
-                broker.StartServer();
+                broker.StartServer().Wait();
             }
 
             catch (Exception e)

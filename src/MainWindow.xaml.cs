@@ -78,7 +78,7 @@ namespace ServerSample
                 autoreport[cbxDevice.SelectedItem.ToString()] = true;
                 this.btnReport.Content = "Stop Report";
                 // The timer only refreshes bindings; the new values come from the device's
-                // periodic reports, so it is started and stopped together with auto-report.
+                // periodic reports, so it runs while any device auto-reports.
                 dispatcherTimer.Start();
             }
             else
@@ -86,7 +86,7 @@ namespace ServerSample
                 deviceOn.StopAutoReport(cbxDevice.SelectedItem.ToString(), "SUSIControl");
                 autoreport[cbxDevice.SelectedItem.ToString()] = false;
                 this.btnReport.Content = "Start Report";
-                dispatcherTimer.Stop();
+                if (!autoreport.ContainsValue(true)) dispatcherTimer.Stop();
             }
         }
 
@@ -142,6 +142,7 @@ namespace ServerSample
                 return;
 
             agentID = this.cbxDevice.SelectedItem.ToString();
+            this.btnReport.Content = autoreport.GetValueOrDefault(agentID) ? "Stop Report" : "Start Report";
             UpdateTabItems(this.agentID);
 
         }

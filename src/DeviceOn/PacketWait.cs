@@ -9,7 +9,7 @@ namespace ServerSample.DeviceOn
 {
     internal class PacketWait
     {
-        private TaskCompletionSource<string>? tcs;
+        private Dictionary<string, TaskCompletionSource<string>> tcs = new Dictionary<string, TaskCompletionSource<string>>();
 
         public List<string> IDList { get; set; }
         public PacketWait()
@@ -19,17 +19,25 @@ namespace ServerSample.DeviceOn
 
         public async Task<string> WaitForMqttMessageWithTimeout(string sessionID, TimeSpan timeout)
         {
-            tcs = new TaskCompletionSource<string>();
+            TaskCompletionSource<string> wait = new TaskCompletionSource<string>();
 
-            IDList.Add(sessionID);
-            await Task.WhenAny(tcs.Task, Task.Delay(timeout));
-
-            if (!tcs.Task.IsCompleted)
+            lock (IDList)
             {
-                IDList.Remove(sessionID);
+                tcs[sessionID] = wait;
+                IDList.Add(sessionID);
+            }
+            await Task.WhenAny(wait.Task, Task.Delay(timeout));
+
+            if (!wait.Task.IsCompleted)
+            {
+                lock (IDList)
+                {
+                    tcs.Remove(sessionID);
+                    IDList.Remove(sessionID);
+                }
                 return null;
             }
-            return tcs.Task.Result;
+            return wait.Task.Result;
         }
 
         public bool CheckSetResult(string payload)
@@ -39,10 +47,14 @@ namespace ServerSample.DeviceOn
             // Extract the value
             string sessionid = ExtractSessionID(payload);
             // Walk through all the waiting ID if there is a match.
-            if (IDList.Contains(sessionid))
+            lock (IDList)
             {
-                result = tcs!.TrySetResult(payload);
-                IDList.Remove(sessionid);
+                if (IDList.Contains(sessionid))
+                {
+                    result = tcs[sessionid].TrySetResult(payload);
+                    tcs.Remove(sessionid);
+                    IDList.Remove(sessionid);
+                }
             }
             return result;
         }

@@ -22,9 +22,9 @@ namespace ServerSample.MQTT
             server!.ValidatingConnectionAsync += Server_ValidatingConnectionAsync;
         }
 
-        public async void StartServer()
+        public Task StartServer()
         {
-            await server!.StartAsync();
+            return server!.StartAsync();
         }
         public async void StopServer()
         {

@@ -24,7 +24,7 @@ namespace ServerSample.Tests
         public async Task InitializeAsync()
         {
             Broker = new MyBroker();
-            Broker.StartServer();
+            await Broker.StartServer();
             using IMqttClient probe = new MqttClientFactory().CreateMqttClient();
             for (DateTime deadline = DateTime.Now.AddSeconds(10); !probe.IsConnected; await Task.Delay(100))
             {
@@ -88,6 +88,12 @@ namespace ServerSample.Tests
             using IMqttClient intruder = new MqttClientFactory().CreateMqttClient();
             Assert.Equal(MqttClientConnectResultCode.BadUserNameOrPassword, (await intruder.ConnectAsync(ProgramFixture.Options("wrong"))).ResultCode);
             Assert.False(intruder.IsConnected);
+        }
+
+        [Fact]
+        public async Task BrokerStartFailsToItsCallerWhenThePortIsTaken()
+        {
+            await Assert.ThrowsAnyAsync<Exception>(() => new MyBroker().StartServer());
         }
 
         [Fact]
@@ -164,6 +170,10 @@ namespace ServerSample.Tests
         {
             Assert.Equal("true", await Server.GetSensorData(AgentId, "SUSIControl", "GPIO/GPIO00/Dir"));
             Assert.Equal("false", await Server.GetSensorData(AgentId, "SUSIControl", "GPIO/GPIO00/Level"));
+
+            // Two reads in flight at once each get their own answer.
+            string?[] both = await Task.WhenAll(Server.GetSensorData(AgentId, "SUSIControl", "GPIO/GPIO00/Dir"), Server.GetSensorData(AgentId, "SUSIControl", "GPIO/GPIO00/Level"));
+            Assert.Equal(new[] { "true", "false" }, both);
         }
 
         [Fact]
