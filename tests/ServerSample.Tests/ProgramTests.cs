@@ -26,11 +26,7 @@ namespace ServerSample.Tests
             Broker = new MyBroker();
             await Broker.StartServer();
             using IMqttClient probe = new MqttClientFactory().CreateMqttClient();
-            for (DateTime deadline = DateTime.Now.AddSeconds(10); !probe.IsConnected; await Task.Delay(100))
-            {
-                try { await probe.ConnectAsync(Options("<password>")); }
-                catch (Exception) when (DateTime.Now < deadline) { }
-            }
+            await probe.ConnectAsync(Options("<password>"));
 
             Server = new DeviceOnServer();
             // DeviceOnServer subscribes in the background: it is ready once a message reaches it.
