@@ -28,7 +28,7 @@ namespace ServerSample.DeviceOn
         private String AgentActionReqTopic = "/wisepaas/device/{0}/agentactionreq";
 
         public event EventHandler<EventArgs> DeviceRegisterEventOccurred;
-        private MqttClient client;
+        private IMqttClient client;
         private PacketWait packetWait;
 
         public event EventHandler<EventArgs> PluginAddedEventOccurred;
@@ -39,7 +39,7 @@ namespace ServerSample.DeviceOn
         {
             Devices = new List<Device>();
             var factory = new MqttClientFactory();
-            this.client = (MqttClient)factory.CreateMqttClient();
+            this.client = factory.CreateMqttClient();
             string clientId = "deviceonServer";
             string server = "localhost";
             string user = "admin";

@@ -27,7 +27,7 @@ namespace ServerSample.DeviceOn
                 {
                     s.type = Valuetype.Numerical;
                     s.Value = a[i]["v"].ToString();
-                    s.v = a[i]["v"].ToString() == "" ? (double)0 : double.Parse(a[i]["v"].ToString());
+                    s.v = a[i]["v"].ToString() == "" ? 0 : double.Parse(a[i]["v"].ToString());
                 }
                 else if (a[i]["sv"] != null)
                 {
@@ -54,11 +54,11 @@ namespace ServerSample.DeviceOn
                 }
                 if (a[i]["max"] != null)
                 {
-                    s.Max = a[i]["max"].ToString() == "" ? (double)0 : double.Parse(a[i]["max"].ToString());
+                    s.Max = a[i]["max"].ToString() == "" ? 0 : double.Parse(a[i]["max"].ToString());
                 }
                 if (a[i]["min"] != null)
                 {
-                    s.Min = a[i]["min"].ToString() == "" ? (double)0 : double.Parse(a[i]["min"].ToString());
+                    s.Min = a[i]["min"].ToString() == "" ? 0 : double.Parse(a[i]["min"].ToString());
                 }
                 if (a[i]["u"] != null)
                 {
@@ -84,7 +84,7 @@ namespace ServerSample.DeviceOn
                     {
                         s.type = Valuetype.Numerical;
                         s.Value = a[i]["v"].ToString();
-                        s.v = a[i]["v"].ToString() == "" ? (double)0 : double.Parse(a[i]["v"].ToString());
+                        s.v = a[i]["v"].ToString() == "" ? 0 : double.Parse(a[i]["v"].ToString());
                     }
                     else if (a[i]["sv"] != null)
                     {
@@ -111,11 +111,11 @@ namespace ServerSample.DeviceOn
                     }
                     if (a[i]["max"] != null)
                     {
-                        s.Max = a[i]["max"].ToString() == "" ? (double)0 : double.Parse(a[i]["max"].ToString());
+                        s.Max = a[i]["max"].ToString() == "" ? 0 : double.Parse(a[i]["max"].ToString());
                     }
                     if (a[i]["min"] != null)
                     {
-                        s.Min = a[i]["min"].ToString() == "" ? (double)0 : double.Parse(a[i]["min"].ToString());
+                        s.Min = a[i]["min"].ToString() == "" ? 0 : double.Parse(a[i]["min"].ToString());
                     }
                     if (a[i]["u"] != null)
                     {

@@ -10,25 +10,25 @@ namespace ServerSample.MQTT
 {
     internal class MyBroker
     {
-        MqttServer ?server;
+        MqttServer server;
 
         public MyBroker()
         {
 
             var mqttServerOptions = new MqttServerOptionsBuilder().WithDefaultEndpoint().Build();
             server = new MqttServerFactory().CreateMqttServer(mqttServerOptions);
-            server!.InterceptingPublishAsync += Server_InterceptingPublishAsync;
-            server!.ClientConnectedAsync += Server_ClientConnectedAsync;
-            server!.ValidatingConnectionAsync += Server_ValidatingConnectionAsync;
+            server.InterceptingPublishAsync += Server_InterceptingPublishAsync;
+            server.ClientConnectedAsync += Server_ClientConnectedAsync;
+            server.ValidatingConnectionAsync += Server_ValidatingConnectionAsync;
         }
 
         public Task StartServer()
         {
-            return server!.StartAsync();
+            return server.StartAsync();
         }
         public async void StopServer()
         {
-            await server!.StopAsync();
+            await server.StopAsync();
         }
         Task Server_ValidatingConnectionAsync(ValidatingConnectionEventArgs arg)
         {
