@@ -409,8 +409,6 @@ namespace ServerSample
         private void cbxGPIO_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
 
-            Device? device = deviceOn.Devices.Find(x => x.AgentId == agentID);
-
             if (this.cbxGPIO.SelectedItem == null)
                 return;
 
@@ -420,8 +418,6 @@ namespace ServerSample
 
         private async void btnDirGet_Click(object sender, RoutedEventArgs e)
         {
-
-            Device? device = deviceOn.Devices.Find(x => x.AgentId == agentID);
 
             if (this.cbxGPIO.SelectedItem == null)
                 return;
@@ -456,8 +452,6 @@ namespace ServerSample
 
         private async void btnLevelGet_Click(object sender, RoutedEventArgs e)
         {
-            Device? device = deviceOn.Devices.Find(x => x.AgentId == agentID);
-
             if (this.cbxGPIO.SelectedItem == null)
                 return;
 
@@ -482,8 +476,6 @@ namespace ServerSample
 
         private async void rbDir_Click(object sender, RoutedEventArgs e)
         {
-            Device? device = deviceOn.Devices.Find(x => x.AgentId == agentID);
-
             if (this.cbxGPIO.SelectedItem == null)
                 return;
 
@@ -525,8 +517,6 @@ namespace ServerSample
 
         private async void rbLevel_Click(object sender, RoutedEventArgs e)
         {
-            Device? device = deviceOn.Devices.Find(x => x.AgentId == agentID);
-
             if (this.cbxGPIO.SelectedItem == null)
                 return;
             string gpioname = this.cbxGPIO.SelectedItem.ToString();

@@ -293,8 +293,7 @@ namespace ServerSample.DeviceOn
             Device dev = Devices.Find(x => x.AgentId == agentid);
             if (dev == null) return false;
             if (!dev.Capabilities.ContainsKey(pluginname)) return false;
-            var uuid = Guid.NewGuid();
-            string uuidString = uuid.ToString("N");
+            string uuidString = Guid.NewGuid().ToString("N");
 
             var topic = String.Format(AgentActionReqTopic, agentid);
             var msg = new SecureHeader()
@@ -330,8 +329,7 @@ namespace ServerSample.DeviceOn
             msg.content = JsonConvert.DeserializeObject(json_content);
 
             _ = this.Client_PublishMessage(topic, JsonConvert.SerializeObject(msg));
-            string result;
-            result = await packetWait.WaitForMqttMessageWithTimeout(uuidString, TimeSpan.FromSeconds(10));
+            string result = await packetWait.WaitForMqttMessageWithTimeout(uuidString, TimeSpan.FromSeconds(10));
             if (result != null)
             {
                 string value1 = ExtractValue(result);
@@ -350,8 +348,7 @@ namespace ServerSample.DeviceOn
             Device dev = Devices.Find(x => x.AgentId == agentid);
             if (dev == null) return value;
             if (!dev.Capabilities.ContainsKey(pluginname)) return value;
-            var uuid = Guid.NewGuid();
-            string uuidString = uuid.ToString("N");
+            string uuidString = Guid.NewGuid().ToString("N");
 
             var topic = String.Format(AgentActionReqTopic, agentid);
             var msg = new SecureHeader()
@@ -373,8 +370,7 @@ namespace ServerSample.DeviceOn
 
             _ = this.Client_PublishMessage(topic, JsonConvert.SerializeObject(msg));
 
-            string result;
-            result = await packetWait.WaitForMqttMessageWithTimeout(uuidString, TimeSpan.FromSeconds(10));
+            string result = await packetWait.WaitForMqttMessageWithTimeout(uuidString, TimeSpan.FromSeconds(10));
             if (result != null)
             {
                 value = ExtractValue(result);
