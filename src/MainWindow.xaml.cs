@@ -113,12 +113,12 @@ namespace ServerSample
             // updated.
             this.Dispatcher.Invoke(() =>
             {
-                int SelectedIndex = this.cbxDevice.SelectedIndex;
+                int selectedIndex = this.cbxDevice.SelectedIndex;
                 this.cbxDevice.ItemsSource = newItems;
                 // Keeps the previous position when the list still has that many entries, so a
                 // device removed or added earlier in the list shifts which agent is shown; falls
                 // back to the first entry otherwise.
-                this.cbxDevice.SelectedIndex = this.cbxDevice.Items.Count > SelectedIndex ? SelectedIndex : 0;
+                this.cbxDevice.SelectedIndex = this.cbxDevice.Items.Count > selectedIndex ? selectedIndex : 0;
             });
         }
 

@@ -35,34 +35,34 @@ namespace ServerSample.DeviceOn
         // PluginName, JSON code
         public Dictionary<string, string> Capabilities;
 
-        public bool AddCapability(string capablity)
+        public bool AddCapability(string capability)
         {
             bool value = false;
-            JObject cap = JObject.Parse(capablity);
+            JObject cap = JObject.Parse(capability);
             foreach (JProperty property in cap.Children<JProperty>())
             {
                 if (property.Name == "SUSIControl")
                 {
-                    SUSIControl = new SUSIControl(capablity);
+                    SUSIControl = new SUSIControl(capability);
                     value = true;
                 }
                 if (!Capabilities.ContainsKey(property.Name))
                 {
-                    Capabilities.Add(property.Name, capablity);
+                    Capabilities.Add(property.Name, capability);
                     value = true;
                 }
             }
             return value;
         }
-        public bool UpdateCapability(string capablity)
+        public bool UpdateCapability(string capability)
         {
             bool value = false;
-            JObject cap = JObject.Parse(capablity);
+            JObject cap = JObject.Parse(capability);
             foreach (JProperty property in cap.Children<JProperty>())
             {
                 if ((property.Name == "SUSIControl") && (SUSIControl != null))
                 {
-                    SUSIControl.Update(capablity);
+                    SUSIControl.Update(capability);
                     value = true;
                 }
             }

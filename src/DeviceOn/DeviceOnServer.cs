@@ -90,14 +90,14 @@ namespace ServerSample.DeviceOn
 
         private async Task<bool> Client_PublishMessage(String topic, String message)
         {
-            bool _rbGet = false;
+            bool published = false;
             var message2Send = new MqttApplicationMessageBuilder().WithTopic(topic).WithPayload(message).Build();
 
             if (this.client.IsConnected)
             {
-                _rbGet = (await this.client.PublishAsync(message2Send)).IsSuccess;
+                published = (await this.client.PublishAsync(message2Send)).IsSuccess;
             }
-            return _rbGet;
+            return published;
         }
 
         public bool ParseTopic(string input, ref string agentid, ref string target)
@@ -332,12 +332,12 @@ namespace ServerSample.DeviceOn
             string result = await packetWait.WaitForMqttMessageWithTimeout(uuidString, TimeSpan.FromSeconds(10));
             if (result != null)
             {
-                string value1 = ExtractValue(result);
-                if (value1 != null)
+                string status = ExtractValue(result);
+                if (status != null)
                 {
-                    if (value1 == "Success") return true;
+                    if (status == "Success") return true;
                     else
-                        Trace.WriteLine("Set Sensor" + sensorfullpath + " result: " + value1);
+                        Trace.WriteLine("Set Sensor" + sensorfullpath + " result: " + status);
                 }
             }
             return false;
@@ -386,7 +386,7 @@ namespace ServerSample.DeviceOn
         {
             string? result = ExtractBoolValue(input);
             result ??= ExtractNumericalValue(input);
-            result ??= ExtractSringValue(input);
+            result ??= ExtractStringValue(input);
             return result;
         }
         private static string? ExtractBoolValue(string input)
@@ -417,7 +417,7 @@ namespace ServerSample.DeviceOn
             // Return null if the pattern doesn't match
             return null;
         }
-        private static string? ExtractSringValue(string input)
+        private static string? ExtractStringValue(string input)
         {
             string pattern = @"""sv"":\s*""([^""]+)""";
 

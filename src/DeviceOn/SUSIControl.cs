@@ -233,11 +233,11 @@ namespace ServerSample.DeviceOn
         public GPIO GPIO { get; set; }
         public Sensors SUSIIoTInformation { get; set; }
         public GPUInfo GPUInfo { get; set; }
-        public SUSIControl(string capablity)
+        public SUSIControl(string capability)
         {
             // Throws on malformed JSON or when the root is not a JSON object, so a bad report
             // fails construction before any section is read.
-            JObject json = JObject.Parse(capablity);
+            JObject json = JObject.Parse(capability);
             // Any section absent from the report leaves its property null, and Update later skips
             // that section rather than creating it.
             WalkNode(json, (n) =>
@@ -279,9 +279,9 @@ namespace ServerSample.DeviceOn
         /// Parsing and walking follow the same rules as the constructor, so a report must keep the
         /// same layout to reach the stored readings.
         /// </summary>
-        public void Update(string capablity)
+        public void Update(string capability)
         {
-            JObject json = JObject.Parse(capablity);
+            JObject json = JObject.Parse(capability);
             WalkNode(json, (n) =>
             {
                 switch (n.Name)

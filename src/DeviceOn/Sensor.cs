@@ -141,7 +141,7 @@ namespace ServerSample.DeviceOn
             }
         }
 
-        private void RemoveSDRAM(String name)
+        private void RemoveSensor(String name)
         {
             Sensor sensor = FindSensor(name);
             if (sensor != null)
