@@ -11,29 +11,21 @@ namespace ServerSample.DeviceOn
     {
         private Dictionary<string, TaskCompletionSource<string>> tcs = new Dictionary<string, TaskCompletionSource<string>>();
 
-        public List<string> IDList { get; set; }
-        public PacketWait()
-        {
-            IDList = new List<string>();
-        }
-
         public async Task<string> WaitForMqttMessageWithTimeout(string sessionID, TimeSpan timeout)
         {
             TaskCompletionSource<string> wait = new TaskCompletionSource<string>();
 
-            lock (IDList)
+            lock (tcs)
             {
                 tcs[sessionID] = wait;
-                IDList.Add(sessionID);
             }
             await Task.WhenAny(wait.Task, Task.Delay(timeout));
 
             if (!wait.Task.IsCompleted)
             {
-                lock (IDList)
+                lock (tcs)
                 {
                     tcs.Remove(sessionID);
-                    IDList.Remove(sessionID);
                 }
                 return null;
             }
@@ -46,14 +38,12 @@ namespace ServerSample.DeviceOn
             if (payload == null) return result;
             // Extract the value
             string sessionid = ExtractSessionID(payload);
-            // Walk through all the waiting ID if there is a match.
-            lock (IDList)
+            // Complete the wait registered for this session ID, if there is one.
+            lock (tcs)
             {
-                if (IDList.Contains(sessionid))
+                if (tcs.Remove(sessionid, out TaskCompletionSource<string>? wait))
                 {
-                    result = tcs[sessionid].TrySetResult(payload);
-                    tcs.Remove(sessionid);
-                    IDList.Remove(sessionid);
+                    result = wait.TrySetResult(payload);
                 }
             }
             return result;
